@@ -731,7 +731,7 @@ namespace TorviRa
                     wc.Headers[HttpRequestHeader.ContentType] = "application/xml; charset=utf-8";
                     wc.Headers.Add("Authorization", "Bearer " + m_sToken);
 
-                    s = new StreamReader(wc.OpenRead(sURI)).ReadToEnd();
+                    using (StreamReader sr = new StreamReader(wc.OpenRead(sURI))) s = sr.ReadToEnd();
                 }
             }
             catch (HttpException ex)

@@ -68,6 +68,7 @@ namespace TorviRa
                         Stream stream = wc.OpenRead(sURI);
                         MemoryStream ms = new MemoryStream();
                         stream.CopyTo(ms);
+                        stream.Close();
                         byte[] k3sAsBytes = ms.ToArray();
                         File.WriteAllBytes(sPath, k3sAsBytes);
                     }
@@ -454,7 +455,7 @@ namespace TorviRa
                     using (WebClient wc = new WebClient())
                     {
                         wc.Headers.Add("Authorization", "Bearer " + m_sToken);
-                        s = new StreamReader(wc.OpenRead(sURI)).ReadToEnd();
+                        using (StreamReader sr = new StreamReader(wc.OpenRead(sURI))) s = sr.ReadToEnd();
                         // The body is decoded and then re-encoded as UTF-8, so any byte-order mark
                         // or other encoding is not kept.
                         File.WriteAllBytes(sPath, Encoding.UTF8.GetBytes(s));

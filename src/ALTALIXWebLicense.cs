@@ -9,6 +9,7 @@ using System.Xml;
 using Microsoft.Win32;
 using System.ComponentModel;
 using System.Web;
+using System.Globalization;
 
 namespace TorviRa
 {
@@ -587,10 +588,7 @@ namespace TorviRa
                     ALTALIXFile altalixFile = new ALTALIXFile();
                     altalixFile.FileName = n.InnerText;
                     altalixFile.FileID = System.Convert.ToInt32(n.Attributes["Id"].Value);
-                    // Convert.ToDateTime uses the current culture, while the writers store
-                    // "d/MM/yyyy H:mm:ss"; on a culture with another date order this can parse
-                    // wrongly or throw.
-                    altalixFile.LastChanged = System.Convert.ToDateTime(n.Attributes["LastChanged"].Value);
+                    altalixFile.LastChanged = DateTime.ParseExact(n.Attributes["LastChanged"].Value, "d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
                     altalixFile.Language = getLanguageNameLong(n.Attributes["Language"].Value);
 
                     switch (n.Attributes["Ext"].Value)
@@ -1048,14 +1046,14 @@ namespace TorviRa
             else
             {
                 if (s.FileStatus == ALTALIXFileStatus.DELETED)
-                    m_FileList.RemoveAt(iFileID);
+                    m_FileList.Remove(s);
                 else
                     s.FileStatus = ALTALIXFileStatus.SYNCED;
             }
 
             XmlNodeList nodes = m_xmlLocalFiles.SelectNodes("//FILE[@Id = '" + iFileID.ToString() + "']");
             if (nodes.Count > 0)
-                nodes[0].Attributes["LastChanged"].Value = (File.GetLastWriteTime(s.FilePath + "\\" + s.FileName)).ToString();
+                nodes[0].Attributes["LastChanged"].Value = (File.GetLastWriteTime(s.FilePath + "\\" + s.FileName)).ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
         }
         static internal void deleteFileFromList(short iListPos)
         {
@@ -1736,7 +1734,7 @@ namespace TorviRa
                         if (nodes.Count > 0)
                         {
                             DateTime dt, dt2;
-                            DateTime.TryParse(nodes[0].Attributes["LastChanged"].Value, out dt);
+                            DateTime.TryParseExact(nodes[0].Attributes["LastChanged"].Value, "d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt);
                             dt2 = File.GetLastWriteTime(altalixFile.FilePath + "\\" + altalixFile.FileName);
                             // Cuts the write time to whole seconds, since the stored date has
                             // second precision; without this every file would look newer.
@@ -1782,9 +1780,9 @@ namespace TorviRa
                             Language = getLanguageNameShort(m_sLanguage)
                         };
 
-                        // Post-increment gives the next new file the old iMax, which is the last
-                        // existing index, not a free slot.
-                        short iPos = iMax++;
+                        // Each new file gets its own entry, so the id the server returns lands on it.
+                        m_FileList.Add(altalixNewFile);
+                        short iPos = ++iMax;
                         ALTALIXWebLicenseSettings altalixSetting = new ALTALIXWebLicenseSettings(altalixNewFile, iPos);
                         ThreadStart tsSetting = new ThreadStart(altalixSetting.AddSetting);
                         Thread tSetting = new Thread(tsSetting);

@@ -18,6 +18,8 @@ namespace TorviRa.Stubs
     {
         private readonly HttpListener m_Listener = new HttpListener();
         private readonly string m_sDataFolder;
+        // The index of the stored files, in the shape getfiles answers.
+        private readonly string m_sFilesIndex;
         private readonly string m_sServerFiles = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServerFiles");
 
         /// <summary>
@@ -34,6 +36,7 @@ namespace TorviRa.Stubs
         public LicenseServer(string sPrefix, string sDataFolder)
         {
             m_sDataFolder = sDataFolder;
+            m_sFilesIndex = Path.Combine(sDataFolder, "Files.xml");
             Directory.CreateDirectory(sDataFolder);
             m_Listener.Prefixes.Add(sPrefix);
         }
@@ -125,7 +128,7 @@ namespace TorviRa.Stubs
                     }
                     File.Delete(contentPath(file));
                     xmlFiles.DocumentElement.RemoveChild(file);
-                    xmlFiles.Save(Path.Combine(m_sDataFolder, "Files.xml"));
+                    xmlFiles.Save(m_sFilesIndex);
                     send(context, "");
                     break;
                 case "GET /api/user/downloadserverfile":
@@ -174,7 +177,7 @@ namespace TorviRa.Stubs
             file.SetAttribute("LastChanged", query["LastChanged"] ?? DateTime.Now.ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture));
             file.InnerText = sName;
             File.WriteAllBytes(contentPath(file), content);
-            xmlFiles.Save(Path.Combine(m_sDataFolder, "Files.xml"));
+            xmlFiles.Save(m_sFilesIndex);
             send(context, file.GetAttribute("Id"));
         }
 
@@ -198,9 +201,8 @@ namespace TorviRa.Stubs
         private XmlDocument loadFiles()
         {
             XmlDocument xmlFiles = new XmlDocument();
-            string sPath = Path.Combine(m_sDataFolder, "Files.xml");
-            if (File.Exists(sPath))
-                xmlFiles.Load(sPath);
+            if (File.Exists(m_sFilesIndex))
+                xmlFiles.Load(m_sFilesIndex);
             else
                 xmlFiles.LoadXml("<FILES></FILES>");
             return xmlFiles;

@@ -55,11 +55,11 @@ namespace TorviRa.Tests
             Set("m_sUserName", sUser);
             Set("m_sToken", "token-of-" + sUser);
             Set("m_FileList", null);
-            string sFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DALNELIO", "Welnemex 3000", sUser);
-            if (Directory.Exists(sFolder))
-                Directory.Delete(sFolder, true);
             Call("getUserFolder");
             Call("getK3000ProgramFolder");
+            string sFolder = (string)Get("m_sUserProfileFolder");
+            Directory.Delete(sFolder, true);
+            Directory.CreateDirectory(sFolder);
             return sFolder;
         }
 

@@ -1327,6 +1327,8 @@ namespace TorviRa
             if (m_FileList == null)
             {
                 m_FileList = new List<ALTALIXFile>();
+                // The local record starts empty too, so StoreSettings can add the new files to it.
+                m_xmlLocalFiles.LoadXml("<FILES></FILES>");
                 selectProfile();
             }
 

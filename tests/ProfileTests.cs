@@ -42,6 +42,7 @@ namespace TorviRa.Tests
         {
             string[] sDefVBLM = null;
             string sFolder = StandIn.Grant(sUser);
+            StandIn.AnswerLevelDialog("Ava", 4, 7, true);
             ALTALIXWebLicense.LoadProfile(ref sDefVBLM);
             write(sFolder, "Words.kwl", "my words", SAVED);
             Assert.True(ALTALIXWebLicense.StoreSettings());
@@ -55,10 +56,12 @@ namespace TorviRa.Tests
             {
                 string sFolder = StandIn.Grant("newuser");
                 string[] sDefVBLM = null;
+                StandIn.AnswerLevelDialog("Ava", 4, 7, true);
 
                 Assert.True(ALTALIXWebLicense.LoadProfile(ref sDefVBLM));
 
-                Assert.Equal(3, sDefVBLM.Length);
+                Assert.Equal(ALTALIXError.ERROR_SUCCESS, ALTALIXWebLicense.LastError);
+                Assert.Equal(new[] { "Ava", "4", "7" }, sDefVBLM);
                 Assert.Equal("Basic toolbar set (placeholder)\n", File.ReadAllText(Path.Combine(sFolder, "ToolbarSet_Basic.K3s")));
                 Assert.True(File.Exists(Path.Combine(sFolder, "ToolbarSet_Full.K3s")));
                 Assert.False(File.Exists(Path.Combine(sFolder, "ToolbarSet_Modern.K3t")));
@@ -143,6 +146,7 @@ namespace TorviRa.Tests
             {
                 string[] sDefVBLM = null;
                 StandIn.Grant("lister");
+                StandIn.AnswerLevelDialog("Ava", 4, 7, true);
                 ALTALIXWebLicense.LoadProfile(ref sDefVBLM);
                 int iCount = ALTALIXWebLicense.FileCount;
 

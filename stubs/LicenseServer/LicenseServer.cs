@@ -105,7 +105,11 @@ namespace TorviRa.Stubs
                     send(context, "");
                     break;
                 case "GET /api/user/getfiles":
-                    send(context, xmlFiles.DocumentElement.OuterXml);
+                    // An account with nothing stored is a new user.
+                    if (xmlFiles.DocumentElement.SelectSingleNode("FILE") == null)
+                        refuse(context, "720", "No files");
+                    else
+                        send(context, xmlFiles.DocumentElement.OuterXml);
                     break;
                 case "GET /api/user/downloadfile":
                     file = findFile(xmlFiles, query["FileID"]);

@@ -1327,8 +1327,12 @@ namespace TorviRa
             if (m_FileList == null)
             {
                 m_FileList = new List<ALTALIXFile>();
-                // The local record starts empty too, so StoreSettings can add the new files to it.
-                m_xmlLocalFiles.LoadXml("<FILES></FILES>");
+                // The local record is read from FileList.xml when the user has one, and starts empty
+                // otherwise, so StoreSettings can add the new files to it.
+                if (File.Exists(m_sUserProfileFolder + "\\FileList.xml"))
+                    m_xmlLocalFiles.Load(m_sUserProfileFolder + "\\FileList.xml");
+                else
+                    m_xmlLocalFiles.LoadXml("<FILES></FILES>");
                 selectProfile();
             }
 

@@ -96,13 +96,19 @@ namespace TorviRa.Tests
         {
             using (new StandIn(false))
             {
-                StandIn.Grant("offline");
+                string sFolder = StandIn.Grant("offline");
                 string[] sDefVBLM = null;
+                write(sFolder, "Words.kwl", "my words", SAVED);
+                File.WriteAllText(Path.Combine(sFolder, "FileList.xml"),
+                    "<FILES><FILE Id=\"1\" Ext=\"kwl\" Language=\"ENG\" LastChanged=\"25/11/2026 10:00:00\">Words.kwl</FILE></FILES>");
                 StandIn.AnswerLevelDialog("Heather", 3, 2, true);
 
                 ALTALIXWebLicense.LoadProfile(ref sDefVBLM);
 
                 Assert.Equal(new[] { "Heather", "3", "2" }, sDefVBLM);
+                // The server is still down; the user's record must survive the store.
+                ALTALIXWebLicense.StoreSettings();
+                Assert.Equal(new[] { "Words.kwl" }, listed(sFolder));
             }
         }
 

@@ -697,8 +697,8 @@ namespace TorviRa
                 m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                 m_sErrMsg = ex.Message;
                 // ex.Response is null when no HTTP reply arrived, such as on a timeout or DNS
-                // failure, so this line can throw inside the catch.
-                m_sResult = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                // failure, and there is no message to read.
+                m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
             }
             catch (Exception ex)
             {
@@ -741,7 +741,7 @@ namespace TorviRa
             {
                 m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                 m_sErrMsg = ex.Message;
-                m_sResult = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                 parseResultMsg();
             }
             catch (Exception ex)
@@ -1226,7 +1226,7 @@ namespace TorviRa
             {
                 m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                 m_sErrMsg = ex.Message;
-                m_sResult = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                 parseResultMsg();
             }
             catch (Exception ex)
@@ -1298,7 +1298,7 @@ namespace TorviRa
             {
                 m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                 m_sErrMsg = ex.Message;
-                m_sResult = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                 parseResultMsg();
             }
             catch (Exception ex)
@@ -1522,7 +1522,7 @@ namespace TorviRa
             {
                 m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                 m_sErrMsg = ex.Message;
-                m_sResult = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
             }
             catch (Exception ex)
             {
@@ -1612,7 +1612,7 @@ namespace TorviRa
             {
                 m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                 m_sErrMsg = ex.Message;
-                m_sResult = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
             }
             catch (Exception ex)
             {

@@ -88,9 +88,8 @@ namespace TorviRa
                     setFileSynched(m_File.FileID, false);
                     m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                     m_sErrMsg = ex.Message;
-                    // ex.Response is null when no HTTP reply came, and this line then throws out
-                    // of the thread.
-                    m_sResult = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    // ex.Response is null when no HTTP reply came, and there is no message to read.
+                    m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                     parseResultMsg();
                 }
                 catch (Exception ex)
@@ -173,7 +172,7 @@ namespace TorviRa
                     setFileSynched(m_File.FileID, false);
                     m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                     m_sErrMsg = ex.Message;
-                    m_sResult = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                     parseResultMsg();
                 }
                 catch (Exception ex)
@@ -259,7 +258,7 @@ namespace TorviRa
                     setFileSynched(m_File.FileID, false);
                     m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                     m_sErrMsg = ex.Message;
-                    m_sResult = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                     parseResultMsg();
                 }
                 catch (Exception ex)
@@ -369,7 +368,7 @@ namespace TorviRa
                     setFileSynched(m_File.FileID, false);
                     m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                     m_sErrMsg = ex.Message;
-                    m_sResult = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                     parseResultMsg();
                 }
                 catch (Exception ex)
@@ -420,7 +419,7 @@ namespace TorviRa
                     setFileSynched(m_File.FileID, false);
                     m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                     m_sErrMsg = ex.Message;
-                    m_sResult = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                 }
                 catch (Exception ex)
                 {
@@ -477,7 +476,7 @@ namespace TorviRa
                     setFileSynched(m_File.FileID, false);
                     m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                     m_sErrMsg = ex.Message;
-                    m_sResult = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                     parseResultMsg();
                 }
                 catch (Exception ex)

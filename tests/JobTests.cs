@@ -25,6 +25,12 @@ namespace TorviRa.Tests
                 Assert.False(ALTALIXWebLicense.Login("reader", "secret", false));
                 Assert.Equal(ALTALIXError.ERROR_WEB_SERVER_NOT_FOUND, ALTALIXWebLicense.LastError);
             }
+            using (StandIn server = new StandIn(false))
+            {
+                server.DropReplies();
+                Assert.False(ALTALIXWebLicense.Login("reader", "secret", false));
+                Assert.Equal(ALTALIXError.ERROR_WEB_EXCEPTION, ALTALIXWebLicense.LastError);
+            }
         }
 
         [Fact]

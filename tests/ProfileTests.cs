@@ -89,6 +89,19 @@ namespace TorviRa.Tests
                 Assert.True(ALTALIXWebLicense.StoreSettings());
                 Assert.Equal(dtServer, server.ServerFilesWritten);
             }
+            using (StandIn server = new StandIn(false))
+            {
+                string[] sDefVBLM = null;
+                server.DropReplies("<FILES><FILE Id=\"1\" Ext=\"kwl\" Language=\"ENG\" LastChanged=\"25/11/2026 10:00:00\">Words.kwl</FILE></FILES>");
+                StandIn.Grant("dropped");
+
+                Assert.False(ALTALIXWebLicense.LoadProfile(ref sDefVBLM));
+                Assert.Equal(ALTALIXError.ERROR_WEB_EXCEPTION, ALTALIXWebLicense.LastError);
+                // The download thread's job again, on this thread, where an exception that would
+                // end the host program shows.
+                new ALTALIXWebLicense.ALTALIXWebLicenseSettings(entry("Words.kwl"), 0).LoadSettings();
+                Assert.Equal(ALTALIXError.ERROR_WEB_EXCEPTION, ALTALIXWebLicense.LastError);
+            }
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using TorviRa;
@@ -24,6 +25,7 @@ namespace TorviRa.Tests
         public readonly string Address;
         public readonly string DataFolder = Path.Combine(Path.GetTempPath(), "LicenseServer-" + Guid.NewGuid().ToString("N"));
         private readonly LicenseServer m_Server;
+        private TcpListener m_Dropper;
 
         public StandIn(bool bListening = true)
         {
@@ -61,6 +63,37 @@ namespace TorviRa.Tests
             Directory.Delete(sFolder, true);
             Directory.CreateDirectory(sFolder);
             return sFolder;
+        }
+
+        /// <summary>
+        /// On a port the stand-in leaves unanswered: answers the connection check, and the file
+        /// list when one is given, and closes every other connection with no reply, as a network
+        /// failure does.
+        /// </summary>
+        public void DropReplies(string sFileList = null)
+        {
+            TcpListener dropper = m_Dropper = new TcpListener(IPAddress.Loopback, new Uri(Address).Port);
+            dropper.Start();
+            new System.Threading.Thread(() =>
+            {
+                // Runs until Dispose stops the listener, which makes AcceptTcpClient throw.
+                try
+                {
+                    while (true)
+                    {
+                        using (TcpClient client = dropper.AcceptTcpClient())
+                        {
+                            NetworkStream stream = client.GetStream();
+                            string sRequest = new StreamReader(stream).ReadLine();
+                            string sBody = sRequest.StartsWith("GET / ") ? "" : sRequest.StartsWith("GET /api/user/getfiles ") ? sFileList : null;
+                            if (sBody == null) continue;
+                            byte[] reply = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + Encoding.UTF8.GetByteCount(sBody) + "\r\nConnection: close\r\n\r\n" + sBody);
+                            stream.Write(reply, 0, reply.Length);
+                        }
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
         }
 
         public string Log
@@ -124,6 +157,8 @@ namespace TorviRa.Tests
         {
             if (m_Server != null)
                 m_Server.Stop();
+            if (m_Dropper != null)
+                m_Dropper.Stop();
             if (Directory.Exists(DataFolder))
                 Directory.Delete(DataFolder, true);
         }

@@ -576,11 +576,9 @@ namespace TorviRa
                 // Fix backslashes
                 m_sResult = m_sResult.Replace("\\\"", "\"");
 
-                // Read local file
-                if (File.Exists(m_sUserProfileFolder + "\\FileList.xml"))
-                    m_xmlLocalFiles.Load(m_sUserProfileFolder + "\\FileList.xml");
-                else
-                    m_xmlLocalFiles.LoadXml(m_sResult);
+                // Read the server's list, so files added or changed on another PC are synced;
+                // LoadProfile reads the local FileList.xml when no list came
+                m_xmlLocalFiles.LoadXml(m_sResult);
 
                 // Scan files
                 foreach (XmlNode n in m_xmlLocalFiles.SelectNodes("//FILE"))

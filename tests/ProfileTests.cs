@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Xml;
@@ -88,6 +89,15 @@ namespace TorviRa.Tests
                 DateTime dtServer = server.ServerFilesWritten;
                 Assert.True(ALTALIXWebLicense.StoreSettings());
                 Assert.Equal(dtServer, server.ServerFilesWritten);
+
+                // The first PC stores a newer copy; the next load brings it down.
+                string sNewer = Path.Combine(server.DataFolder, "Words.kwl");
+                File.WriteAllText(sNewer, "newer words");
+                new WebClient().UploadFile(server.Address + "/api/user/updatefile?Language=ENG&FileID=1&LastChanged="
+                    + DateTime.Now.AddMinutes(5).ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture), sNewer);
+                StandIn.Set("m_FileList", null);
+                Assert.True(ALTALIXWebLicense.LoadProfile(ref sDefVBLM));
+                Assert.Equal("newer words", File.ReadAllText(Path.Combine(sFolder, "Words.kwl")));
             }
             using (StandIn server = new StandIn(false))
             {

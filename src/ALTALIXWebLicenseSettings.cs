@@ -71,6 +71,9 @@ namespace TorviRa
                         stream.Close();
                         byte[] k3sAsBytes = ms.ToArray();
                         File.WriteAllBytes(sPath, k3sAsBytes);
+                        // The copy takes the server's date, so the next load and store see it as
+                        // in step and neither sends it again.
+                        File.SetLastWriteTime(sPath, m_File.LastChanged);
                     }
                     m_Error = ALTALIXError.ERROR_SUCCESS;
 

@@ -85,8 +85,11 @@ namespace TorviRa.Tests
                 Assert.Equal("my words", File.ReadAllText(Path.Combine(sFolder, "Words.kwl")));
                 Assert.Equal(new[] { "Words.kwl" }, listed(sFolder));
 
-                // The dates it wrote read back, so nothing is sent again.
+                // The dates it wrote read back, so nothing is sent again, now or after the next load.
                 DateTime dtServer = server.ServerFilesWritten;
+                Assert.True(ALTALIXWebLicense.StoreSettings());
+                StandIn.Set("m_FileList", null);
+                Assert.True(ALTALIXWebLicense.LoadProfile(ref sDefVBLM));
                 Assert.True(ALTALIXWebLicense.StoreSettings());
                 Assert.Equal(dtServer, server.ServerFilesWritten);
 

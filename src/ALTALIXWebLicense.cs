@@ -45,6 +45,8 @@ namespace TorviRa
         // List of settings files
         private static List<ALTALIXFile> m_FileList = null;
         private static XmlDocument m_xmlLocalFiles = new XmlDocument();
+        // Guards the list, the XML and m_sResult while sync threads run
+        private static readonly Object m_oSyncLock = new Object();
 
         // Folder to store dictionaries in
         private static string m_sUserProfileFolder = "";
@@ -1025,9 +1027,9 @@ namespace TorviRa
             }
         }
         /// <summary>
-        /// Called from worker threads; the list and XML are shared without a lock. The bSynced flag
-        /// is reversed in effect: true gives ERROR_SYNCED, false gives SYNCED, or removal if the
-        /// file was DELETED.
+        /// Called from worker threads, which share the list and XML under m_oSyncLock. The bSynced
+        /// flag is reversed in effect: true gives ERROR_SYNCED, false gives SYNCED, or removal if
+        /// the file was DELETED.
         /// </summary>
         static internal void setFileSynched(int iFileID, Boolean bSynced = true)
         {
@@ -1037,27 +1039,33 @@ namespace TorviRa
                 return;
             }
 
-            ALTALIXFile s = findFileFromID(iFileID);
-
-            if (bSynced)
-                s.FileStatus = ALTALIXFileStatus.ERROR_SYNCED;
-            else
+            lock (m_oSyncLock)
             {
-                if (s.FileStatus == ALTALIXFileStatus.DELETED)
-                    m_FileList.Remove(s);
-                else
-                    s.FileStatus = ALTALIXFileStatus.SYNCED;
-            }
+                ALTALIXFile s = findFileFromID(iFileID);
 
-            XmlNodeList nodes = m_xmlLocalFiles.SelectNodes("//FILE[@Id = '" + iFileID.ToString() + "']");
-            if (nodes.Count > 0)
-                nodes[0].Attributes["LastChanged"].Value = (File.GetLastWriteTime(s.FilePath + "\\" + s.FileName)).ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
+                if (bSynced)
+                    s.FileStatus = ALTALIXFileStatus.ERROR_SYNCED;
+                else
+                {
+                    if (s.FileStatus == ALTALIXFileStatus.DELETED)
+                        m_FileList.Remove(s);
+                    else
+                        s.FileStatus = ALTALIXFileStatus.SYNCED;
+                }
+
+                XmlNodeList nodes = m_xmlLocalFiles.SelectNodes("//FILE[@Id = '" + iFileID.ToString() + "']");
+                if (nodes.Count > 0)
+                    nodes[0].Attributes["LastChanged"].Value = (File.GetLastWriteTime(s.FilePath + "\\" + s.FileName)).ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
+            }
         }
         static internal void deleteFileFromList(short iListPos)
         {
-            // Index 0 is never removed because of the > 0 test.
-            if ((iListPos > 0) && (iListPos < m_FileList.Count))
-                m_FileList.RemoveAt(iListPos);
+            lock (m_oSyncLock)
+            {
+                // Index 0 is never removed because of the > 0 test.
+                if ((iListPos > 0) && (iListPos < m_FileList.Count))
+                    m_FileList.RemoveAt(iListPos);
+            }
         }
         /// <summary>
         /// Records the ID the server returned; 0 keeps the entry as NEW so it will be uploaded
@@ -1065,13 +1073,16 @@ namespace TorviRa
         /// </summary>
         static internal void addFileToList(int fileID, short iListPos)
         {
-            ALTALIXFile s = m_FileList[iListPos];
-            s.FileID = fileID;
-            if (fileID == 0)
-                s.FileStatus = ALTALIXFileStatus.NEW;
-            else
-                s.FileStatus = ALTALIXFileStatus.SYNCED;
-            m_FileList[iListPos] = s;
+            lock (m_oSyncLock)
+            {
+                ALTALIXFile s = m_FileList[iListPos];
+                s.FileID = fileID;
+                if (fileID == 0)
+                    s.FileStatus = ALTALIXFileStatus.NEW;
+                else
+                    s.FileStatus = ALTALIXFileStatus.SYNCED;
+                m_FileList[iListPos] = s;
+            }
         }
 
         /// <summary>
@@ -1133,7 +1144,7 @@ namespace TorviRa
             else
                 m_Error = ALTALIXError.ERROR_TRY_CATCH;
 
-            m_sResult = "";
+            lock (m_oSyncLock) m_sResult = "";
             m_sErrMsg = ex.Message;
         }
 
@@ -1715,6 +1726,7 @@ namespace TorviRa
                 short iMax = Convert.ToInt16(m_FileList.Count - 1);
 
                 // Upload changed/new files
+                lock (m_oSyncLock)
                 for (short i = iMax; i >= 0; i--)
                 {
                     ALTALIXFile altalixFile = (ALTALIXFile)m_FileList[i];
@@ -1761,6 +1773,7 @@ namespace TorviRa
 
                 // New files
                 String[] sFileList = Directory.GetFiles(m_sUserProfileFolder);
+                lock (m_oSyncLock)
                 foreach (string sFile in sFileList)
                 {
                     String sFileName = Path.GetFileName(sFile);
@@ -1903,6 +1916,7 @@ namespace TorviRa
                 short iMax = Convert.ToInt16(m_FileList.Count - 1);
 
                 // Upload changed/new files
+                lock (m_oSyncLock)
                 for (short i = iMax; i >= 0; i--)
                 {
                     ALTALIXFile altalixFile = (ALTALIXFile)m_FileList[i];

@@ -92,8 +92,11 @@ namespace TorviRa
                     m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                     m_sErrMsg = ex.Message;
                     // ex.Response is null when no HTTP reply came, and there is no message to read.
-                    m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                    parseResultMsg();
+                    lock (m_oSyncLock)
+                    {
+                        m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                        parseResultMsg();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -143,22 +146,25 @@ namespace TorviRa
                             Uri uri = new Uri(sURI);
 
                             byte[] pReqBytes = wc.UploadFile(uri, sPath);
-                            m_sResult = Encoding.UTF8.GetString(pReqBytes);
-
-                            XmlNodeList nodes = m_xmlLocalFiles.SelectNodes("//FILE[@Id = '" + m_File.FileID.ToString() + "']");
-                            if (nodes.Count > 0)
+                            lock (m_oSyncLock)
                             {
-                                DateTime dt;
-                                DateTime.TryParse(File.GetLastWriteTime(m_File.FilePath + "\\" + m_File.FileName).ToString(), out dt);
-                                // The formatted string is discarded, so the XML node is not
-                                // changed here.
-                                dt.ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
+                                m_sResult = Encoding.UTF8.GetString(pReqBytes);
+
+                                XmlNodeList nodes = m_xmlLocalFiles.SelectNodes("//FILE[@Id = '" + m_File.FileID.ToString() + "']");
+                                if (nodes.Count > 0)
+                                {
+                                    DateTime dt;
+                                    DateTime.TryParse(File.GetLastWriteTime(m_File.FilePath + "\\" + m_File.FileName).ToString(), out dt);
+                                    // The formatted string is discarded, so the XML node is not
+                                    // changed here.
+                                    dt.ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
+                                }
+
+                                // Set new list position
+                                addFileToList(Convert.ToInt32(m_sResult), m_iListPos);
+
+                                m_Error = ALTALIXError.ERROR_SUCCESS;
                             }
-
-                            // Set new list position
-                            addFileToList(Convert.ToInt32(m_sResult), m_iListPos);
-
-                            m_Error = ALTALIXError.ERROR_SUCCESS;
                         }
                     }
                     else
@@ -175,8 +181,11 @@ namespace TorviRa
                     setFileSynched(m_File.FileID, false);
                     m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                     m_sErrMsg = ex.Message;
-                    m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                    parseResultMsg();
+                    lock (m_oSyncLock)
+                    {
+                        m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                        parseResultMsg();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -232,19 +241,22 @@ namespace TorviRa
 
 
                             byte[] pReqBytes = wc.UploadFile(uri, sPath);
-                            m_sResult = Encoding.UTF8.GetString(pReqBytes);
-
-                            // Update list
-                            XmlNodeList nodes = m_xmlLocalFiles.SelectNodes("//FILE[@Id = '" + m_File.FileID.ToString() + "']");
-                            if (nodes.Count > 0)
+                            lock (m_oSyncLock)
                             {
-                                nodes[0].Attributes["LastChanged"].Value = dt.ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
+                                m_sResult = Encoding.UTF8.GetString(pReqBytes);
+
+                                // Update list
+                                XmlNodeList nodes = m_xmlLocalFiles.SelectNodes("//FILE[@Id = '" + m_File.FileID.ToString() + "']");
+                                if (nodes.Count > 0)
+                                {
+                                    nodes[0].Attributes["LastChanged"].Value = dt.ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
+                                }
+
+                                // Set new list position
+                                addFileToList(Convert.ToInt32(m_sResult), m_iListPos);
+
+                                m_Error = ALTALIXError.ERROR_SUCCESS;
                             }
-
-                            // Set new list position
-                            addFileToList(Convert.ToInt32(m_sResult), m_iListPos);
-
-                            m_Error = ALTALIXError.ERROR_SUCCESS;
                         }
                     }
                     else
@@ -261,8 +273,11 @@ namespace TorviRa
                     setFileSynched(m_File.FileID, false);
                     m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                     m_sErrMsg = ex.Message;
-                    m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                    parseResultMsg();
+                    lock (m_oSyncLock)
+                    {
+                        m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                        parseResultMsg();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -327,36 +342,37 @@ namespace TorviRa
 
                             byte[] pReqBytes = wc.UploadFile(uri, sPath);
 
-                            // Server returns the new file id
-                            m_sResult = Encoding.UTF8.GetString(pReqBytes);
+                            lock (m_oSyncLock)
+                            {
+                                // Server returns the new file id
+                                m_sResult = Encoding.UTF8.GetString(pReqBytes);
 
-                            // Add node to list
-                            XmlNode oNode = m_xmlLocalFiles.CreateNode("element", "FILE", "");
+                                // Add node to list
+                                XmlNode oNode = m_xmlLocalFiles.CreateNode("element", "FILE", "");
 
-                            XmlAttribute oAttr = m_xmlLocalFiles.CreateAttribute("Id");
-                            oNode.Attributes.Append(oAttr);
-                            oAttr = m_xmlLocalFiles.CreateAttribute("Ext");
-                            oNode.Attributes.Append(oAttr);
-                            oAttr = m_xmlLocalFiles.CreateAttribute("Language");
-                            oNode.Attributes.Append(oAttr);
-                            oAttr = m_xmlLocalFiles.CreateAttribute("LastChanged");
-                            oNode.Attributes.Append(oAttr);
+                                XmlAttribute oAttr = m_xmlLocalFiles.CreateAttribute("Id");
+                                oNode.Attributes.Append(oAttr);
+                                oAttr = m_xmlLocalFiles.CreateAttribute("Ext");
+                                oNode.Attributes.Append(oAttr);
+                                oAttr = m_xmlLocalFiles.CreateAttribute("Language");
+                                oNode.Attributes.Append(oAttr);
+                                oAttr = m_xmlLocalFiles.CreateAttribute("LastChanged");
+                                oNode.Attributes.Append(oAttr);
 
-                            oNode.Attributes["Id"].Value = m_sResult;
-                            oNode.Attributes["Ext"].Value = Path.GetExtension(m_File.FileName).Replace(".", "");
-                            // The node gets the UI language, not m_File.Language.
-                            oNode.Attributes["Language"].Value = m_sLanguage.ToUpper(); 
-                            oNode.Attributes["LastChanged"].Value = dt.ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
-                            oNode.InnerText = m_File.FileName;
+                                oNode.Attributes["Id"].Value = m_sResult;
+                                oNode.Attributes["Ext"].Value = Path.GetExtension(m_File.FileName).Replace(".", "");
+                                // The node gets the UI language, not m_File.Language.
+                                oNode.Attributes["Language"].Value = m_sLanguage.ToUpper(); 
+                                oNode.Attributes["LastChanged"].Value = dt.ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
+                                oNode.InnerText = m_File.FileName;
 
-                            // AppendChild on the shared document from several threads runs without
-                            // a lock.
-                            m_xmlLocalFiles.DocumentElement.AppendChild(oNode);
+                                m_xmlLocalFiles.DocumentElement.AppendChild(oNode);
 
-                            // Set new list position
-                            addFileToList(Convert.ToInt32(m_sResult), m_iListPos);
+                                // Set new list position
+                                addFileToList(Convert.ToInt32(m_sResult), m_iListPos);
 
-                            m_Error = ALTALIXError.ERROR_SUCCESS;
+                                m_Error = ALTALIXError.ERROR_SUCCESS;
+                            }
                         }
                     }
                 }
@@ -371,8 +387,11 @@ namespace TorviRa
                     setFileSynched(m_File.FileID, false);
                     m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                     m_sErrMsg = ex.Message;
-                    m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                    parseResultMsg();
+                    lock (m_oSyncLock)
+                    {
+                        m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                        parseResultMsg();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -403,12 +422,15 @@ namespace TorviRa
                         wc.Headers[HttpRequestHeader.ContentType] = "application/xml; charset=utf-8";
                         wc.Headers.Add("Authorization", "Bearer " + m_sToken);
 
-                        m_sResult = wc.DownloadString(uri);
-                        m_Error = ALTALIXError.ERROR_SUCCESS;
+                        String sResult = wc.DownloadString(uri);
+                        lock (m_oSyncLock)
+                        {
+                            m_sResult = sResult;
+                            m_Error = ALTALIXError.ERROR_SUCCESS;
 
-                        // Position 0 is never removed, and earlier removals can shift the
-                        // positions other jobs hold.
-                        deleteFileFromList(m_iListPos);
+                            // Earlier removals can shift the positions other jobs hold.
+                            deleteFileFromList(m_iListPos);
+                        }
                     }
                 }
                 catch (HttpException ex)
@@ -422,7 +444,7 @@ namespace TorviRa
                     setFileSynched(m_File.FileID, false);
                     m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                     m_sErrMsg = ex.Message;
-                    m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                    lock (m_oSyncLock) m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                 }
                 catch (Exception ex)
                 {
@@ -479,8 +501,11 @@ namespace TorviRa
                     setFileSynched(m_File.FileID, false);
                     m_Error = ALTALIXError.ERROR_WEB_EXCEPTION;
                     m_sErrMsg = ex.Message;
-                    m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
-                    parseResultMsg();
+                    lock (m_oSyncLock)
+                    {
+                        m_sResult = ex.Response == null ? "" : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                        parseResultMsg();
+                    }
                 }
                 catch (Exception ex)
                 {

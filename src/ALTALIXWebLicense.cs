@@ -844,14 +844,14 @@ namespace TorviRa
 
             // Check for Svr Address first
             RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("Software\\Brivodor");
-            // Without the machine key the language stays "eng" and the per-user setting is never
-            // read.
-            if (key == null) return;
-
-            Object svrAddress = key.GetValue("lic.brivodor.be");
-            if (svrAddress != null)
-                ALTALIX_ADDRESS = System.Convert.ToString(svrAddress);
-            key.Close();
+            // The address setting is optional; without it the language is still read.
+            if (key != null)
+            {
+                Object svrAddress = key.GetValue("lic.brivodor.be");
+                if (svrAddress != null)
+                    ALTALIX_ADDRESS = System.Convert.ToString(svrAddress);
+                key.Close();
+            }
 
             // Get Language setting
             Object oValue = null;
@@ -869,10 +869,9 @@ namespace TorviRa
             if (bFourceFirstStart)
             {
                 key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("Software\\DALNELIO\\Welnemex 3000");
-                // Without a machine key the language also stays "eng"; the installed-file fallback
-                // is not tried.
-                if (key == null) return;
-                oValue = key.GetValue("LocalizationName");
+                // Without a machine key the installed message file decides.
+                if (key != null)
+                    oValue = key.GetValue("LocalizationName");
                 if (oValue == null)
                 {
                     getInstalledUILang();
@@ -1062,8 +1061,7 @@ namespace TorviRa
         {
             lock (m_oSyncLock)
             {
-                // Index 0 is never removed because of the > 0 test.
-                if ((iListPos > 0) && (iListPos < m_FileList.Count))
+                if ((iListPos >= 0) && (iListPos < m_FileList.Count))
                     m_FileList.RemoveAt(iListPos);
             }
         }

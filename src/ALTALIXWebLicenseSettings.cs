@@ -155,9 +155,7 @@ namespace TorviRa
                                 {
                                     DateTime dt;
                                     DateTime.TryParse(File.GetLastWriteTime(m_File.FilePath + "\\" + m_File.FileName).ToString(), out dt);
-                                    // The formatted string is discarded, so the XML node is not
-                                    // changed here.
-                                    dt.ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
+                                    nodes[0].Attributes["LastChanged"].Value = dt.ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
                                 }
 
                                 // Set new list position
@@ -361,8 +359,7 @@ namespace TorviRa
 
                                 oNode.Attributes["Id"].Value = m_sResult;
                                 oNode.Attributes["Ext"].Value = Path.GetExtension(m_File.FileName).Replace(".", "");
-                                // The node gets the UI language, not m_File.Language.
-                                oNode.Attributes["Language"].Value = m_sLanguage.ToUpper(); 
+                                oNode.Attributes["Language"].Value = m_File.Language.ToUpper();
                                 oNode.Attributes["LastChanged"].Value = dt.ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
                                 oNode.InnerText = m_File.FileName;
 

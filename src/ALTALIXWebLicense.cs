@@ -175,7 +175,7 @@ namespace TorviRa
                 // Load each dictionary
                 for (short i = 0; i < m_FileList.Count; i++)
                 {
-                    ALTALIXFile altalixFile = (ALTALIXFile)m_FileList[i];
+                    ALTALIXFile altalixFile = m_FileList[i];
 
                     // SYNCED files are skipped, so only files that are missing locally or older
                     // than the server date are fetched.
@@ -274,7 +274,7 @@ namespace TorviRa
             /// Load each dictionary
             for (short i = 0; i < m_FileList.Count; i++)
             {
-                ALTALIXFile altalixFile = (ALTALIXFile)m_FileList[i];
+                ALTALIXFile altalixFile = m_FileList[i];
                 ALTALIXWebLicenseSettings altalixSetting = new ALTALIXWebLicenseSettings(altalixFile, i);
                 ThreadStart tsSetting = new ThreadStart(altalixSetting.DownloadServerFile);
                 Thread tSetting = new Thread(tsSetting);
@@ -1727,7 +1727,7 @@ namespace TorviRa
                 lock (m_oSyncLock)
                 for (short i = iMax; i >= 0; i--)
                 {
-                    ALTALIXFile altalixFile = (ALTALIXFile)m_FileList[i];
+                    ALTALIXFile altalixFile = m_FileList[i];
                     if (altalixFile.FilePath == null)
                         altalixFile.FilePath = getFileFolder(altalixFile.FileType);
                     else if (altalixFile.FilePath == "")
@@ -1917,7 +1917,7 @@ namespace TorviRa
                 lock (m_oSyncLock)
                 for (short i = iMax; i >= 0; i--)
                 {
-                    ALTALIXFile altalixFile = (ALTALIXFile)m_FileList[i];
+                    ALTALIXFile altalixFile = m_FileList[i];
                     if (altalixFile.FilePath == null)
                         altalixFile.FilePath = getFileFolder(altalixFile.FileType);
                     else if (altalixFile.FilePath == "")

@@ -247,22 +247,22 @@ namespace TorviRa
                 String s = n.InnerText;
 
                 /// Add file to list
-                ALTALIXFile altalixModernToolSet = new ALTALIXFile();
+                ALTALIXFile altalixToolbarSet = new ALTALIXFile();
 
                 /// Dont use modern UI toolbarsets
                 if (sType.Equals("MODERNUI_TOOLBARSETS"))
                     continue;
                 else if (sType.Equals("CLASSIC_TOOLBARSETS"))
                 {
-                    altalixModernToolSet.FilePath = getFileFolder(ALTALIXFileType.T_K3S, sLng);
-                    altalixModernToolSet.FileType = ALTALIXFileType.T_K3S;
+                    altalixToolbarSet.FilePath = getFileFolder(ALTALIXFileType.T_K3S, sLng);
+                    altalixToolbarSet.FileType = ALTALIXFileType.T_K3S;
                 }
 
-                altalixModernToolSet.FileName = s;
-                altalixModernToolSet.Language = sLng;
+                altalixToolbarSet.FileName = s;
+                altalixToolbarSet.Language = sLng;
                 // ID 0 marks a file that has no server-side user copy yet.
-                altalixModernToolSet.FileID = 0;
-                m_FileList.Add(altalixModernToolSet);
+                altalixToolbarSet.FileID = 0;
+                m_FileList.Add(altalixToolbarSet);
             }
 
             // Error check
@@ -859,14 +859,14 @@ namespace TorviRa
             if (key != null)
                 oValue = key.GetValue("LocalizationName");
 
-            Boolean bFourceFirstStart = false;
+            Boolean bForceFirstStart = false;
             if (oValue == null)
-                bFourceFirstStart = true;
+                bForceFirstStart = true;
             // Convert.ToString(null) gives "", so this test also covers a missing value.
             if (System.Convert.ToString(oValue).Length == 0)
-                bFourceFirstStart = true;
+                bForceFirstStart = true;
 
-            if (bFourceFirstStart)
+            if (bForceFirstStart)
             {
                 key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("Software\\DALNELIO\\Welnemex 3000");
                 // Without a machine key the installed message file decides.
@@ -968,8 +968,8 @@ namespace TorviRa
                 return iFile;
             }
 
-            ALTALIXFile s = findFileFromName(sFileName, fileType);
-            iFile = s.FileID;
+            ALTALIXFile altalixFile = findFileFromName(sFileName, fileType);
+            iFile = altalixFile.FileID;
 
             return iFile;
         }
@@ -1040,21 +1040,21 @@ namespace TorviRa
 
             lock (m_oSyncLock)
             {
-                ALTALIXFile s = findFileFromID(iFileID);
+                ALTALIXFile altalixFile = findFileFromID(iFileID);
 
                 if (bSynced)
-                    s.FileStatus = ALTALIXFileStatus.ERROR_SYNCED;
+                    altalixFile.FileStatus = ALTALIXFileStatus.ERROR_SYNCED;
                 else
                 {
-                    if (s.FileStatus == ALTALIXFileStatus.DELETED)
-                        m_FileList.Remove(s);
+                    if (altalixFile.FileStatus == ALTALIXFileStatus.DELETED)
+                        m_FileList.Remove(altalixFile);
                     else
-                        s.FileStatus = ALTALIXFileStatus.SYNCED;
+                        altalixFile.FileStatus = ALTALIXFileStatus.SYNCED;
                 }
 
                 XmlNodeList nodes = m_xmlLocalFiles.SelectNodes("//FILE[@Id = '" + iFileID.ToString() + "']");
                 if (nodes.Count > 0)
-                    nodes[0].Attributes["LastChanged"].Value = (File.GetLastWriteTime(s.FilePath + "\\" + s.FileName)).ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
+                    nodes[0].Attributes["LastChanged"].Value = (File.GetLastWriteTime(altalixFile.FilePath + "\\" + altalixFile.FileName)).ToString("d/MM/yyyy H:mm:ss", CultureInfo.InvariantCulture);
             }
         }
         static internal void deleteFileFromList(short iListPos)
@@ -1073,13 +1073,13 @@ namespace TorviRa
         {
             lock (m_oSyncLock)
             {
-                ALTALIXFile s = m_FileList[iListPos];
-                s.FileID = fileID;
+                ALTALIXFile altalixFile = m_FileList[iListPos];
+                altalixFile.FileID = fileID;
                 if (fileID == 0)
-                    s.FileStatus = ALTALIXFileStatus.NEW;
+                    altalixFile.FileStatus = ALTALIXFileStatus.NEW;
                 else
-                    s.FileStatus = ALTALIXFileStatus.SYNCED;
-                m_FileList[iListPos] = s;
+                    altalixFile.FileStatus = ALTALIXFileStatus.SYNCED;
+                m_FileList[iListPos] = altalixFile;
             }
         }
 
@@ -1127,17 +1127,17 @@ namespace TorviRa
         /// </summary>
         private static void checkWin32Exception(Exception ex)
         {
-            int nWebSocketError = 0;
+            int nWin32Error = 0;
 
             Win32Exception win32Ex = ex as Win32Exception;
             if (win32Ex == null)
                 win32Ex = ex.InnerException as Win32Exception;
             if (win32Ex != null)
-                nWebSocketError = win32Ex.ErrorCode;
+                nWin32Error = win32Ex.ErrorCode;
 
-            if (nWebSocketError == 400)
+            if (nWin32Error == 400)
                 m_Error = ALTALIXError.ERROR_WEB_BAD_REQUEST;
-            else if (nWebSocketError == 404)
+            else if (nWin32Error == 404)
                 m_Error = ALTALIXError.ERROR_WEB_SERVER_NOT_FOUND;
             else
                 m_Error = ALTALIXError.ERROR_TRY_CATCH;
@@ -1403,8 +1403,8 @@ namespace TorviRa
                     sURI += "?Category=" + sCategory;
                     Uri uri = new Uri(sURI);
 
-                    byte[] pReqBytes = wc.UploadData(uri, "POST", Encoding.UTF8.GetBytes(sRequestBody));
-                    m_sResult = Encoding.Default.GetString(pReqBytes);
+                    byte[] pResultBytes = wc.UploadData(uri, "POST", Encoding.UTF8.GetBytes(sRequestBody));
+                    m_sResult = Encoding.Default.GetString(pResultBytes);
                 }
             }
             catch (HttpException ex)
@@ -1512,7 +1512,7 @@ namespace TorviRa
                 // Create uri
                 Uri uri = new Uri(ALTALIX_ADDRESS + "/api/account/login");
 
-                byte[] pReqBytes = null;
+                byte[] pResultBytes = null;
                 using (WebClient wc = new WebClient())
                 {
 
@@ -1520,8 +1520,8 @@ namespace TorviRa
                     wc.Headers[HttpRequestHeader.ContentType] = "application/xml; charset=utf-8";
 
                     // Load result
-                    pReqBytes = wc.UploadData(uri, "POST", Encoding.UTF8.GetBytes(sReq));
-                    m_sResult = Encoding.Default.GetString(pReqBytes);
+                    pResultBytes = wc.UploadData(uri, "POST", Encoding.UTF8.GetBytes(sReq));
+                    m_sResult = Encoding.Default.GetString(pResultBytes);
                     m_Error = ALTALIXError.ERROR_SUCCESS;
                 }
             }
@@ -1606,8 +1606,8 @@ namespace TorviRa
                     wc.Headers.Add("Authorization", "Bearer " + m_sToken);
 
                     Uri uri = new Uri(sURI);
-                    byte[] pReqBytes = wc.UploadData(uri, "POST", Encoding.UTF8.GetBytes(sReq));
-                    m_sResult = Encoding.Default.GetString(pReqBytes);
+                    byte[] pResultBytes = wc.UploadData(uri, "POST", Encoding.UTF8.GetBytes(sReq));
+                    m_sResult = Encoding.Default.GetString(pResultBytes);
                 }
             }
             catch (HttpException ex)
@@ -1638,7 +1638,7 @@ namespace TorviRa
         {
             m_sResult = "";
             m_Error = ALTALIXError.ERROR_SUCCESS;
-            ALTALIXFile ALTALIXFile = new ALTALIXFile();
+            ALTALIXFile altalixFile = new ALTALIXFile();
 
             String sFileOnly = sFileName;
             String sFilePath = "";
@@ -1655,20 +1655,20 @@ namespace TorviRa
             if (sFilePath.Length == 0)
                 sFilePath = getFileFolder(fileType);
 
-            ALTALIXFile.FileName = sFileOnly;
-            ALTALIXFile.FileType = fileType;
+            altalixFile.FileName = sFileOnly;
+            altalixFile.FileType = fileType;
             if (sLanguage.Length == 0)
-                ALTALIXFile.Language = getLanguageNameLong(m_sLanguage);
+                altalixFile.Language = getLanguageNameLong(m_sLanguage);
             else
-                ALTALIXFile.Language = sLanguage;
+                altalixFile.Language = sLanguage;
             if (sFilePath.Length > 0)
-                ALTALIXFile.FilePath = sFilePath;
+                altalixFile.FilePath = sFilePath;
 
             if (!fileInListFromName(sFileOnly, fileType))
             {
-                ALTALIXFile.FileID = 0;
-                ALTALIXFile.FileStatus = ALTALIXFileStatus.NEW;
-                m_FileList.Add(ALTALIXFile);
+                altalixFile.FileID = 0;
+                altalixFile.FileStatus = ALTALIXFileStatus.NEW;
+                m_FileList.Add(altalixFile);
             }
 
             return (m_Error == ALTALIXError.ERROR_SUCCESS);

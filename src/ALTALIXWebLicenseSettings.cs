@@ -145,10 +145,10 @@ namespace TorviRa
 
                             Uri uri = new Uri(sURI);
 
-                            byte[] pReqBytes = wc.UploadFile(uri, sPath);
+                            byte[] pResultBytes = wc.UploadFile(uri, sPath);
                             lock (m_oSyncLock)
                             {
-                                m_sResult = Encoding.UTF8.GetString(pReqBytes);
+                                m_sResult = Encoding.UTF8.GetString(pResultBytes);
 
                                 XmlNodeList nodes = m_xmlLocalFiles.SelectNodes("//FILE[@Id = '" + m_File.FileID.ToString() + "']");
                                 if (nodes.Count > 0)
@@ -238,10 +238,10 @@ namespace TorviRa
                             Uri uri = new Uri(sURI);
 
 
-                            byte[] pReqBytes = wc.UploadFile(uri, sPath);
+                            byte[] pResultBytes = wc.UploadFile(uri, sPath);
                             lock (m_oSyncLock)
                             {
-                                m_sResult = Encoding.UTF8.GetString(pReqBytes);
+                                m_sResult = Encoding.UTF8.GetString(pResultBytes);
 
                                 // Update list
                                 XmlNodeList nodes = m_xmlLocalFiles.SelectNodes("//FILE[@Id = '" + m_File.FileID.ToString() + "']");
@@ -338,12 +338,12 @@ namespace TorviRa
                             Uri uri = new Uri(sURI);
 
 
-                            byte[] pReqBytes = wc.UploadFile(uri, sPath);
+                            byte[] pResultBytes = wc.UploadFile(uri, sPath);
 
                             lock (m_oSyncLock)
                             {
                                 // Server returns the new file id
-                                m_sResult = Encoding.UTF8.GetString(pReqBytes);
+                                m_sResult = Encoding.UTF8.GetString(pResultBytes);
 
                                 // Add node to list
                                 XmlNode oNode = m_xmlLocalFiles.CreateNode("element", "FILE", "");

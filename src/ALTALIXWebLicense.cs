@@ -368,8 +368,6 @@ namespace TorviRa
             // this split.
             m_sResult = m_sResult.Trim(chDelim);
 
-            m_sSplitResult = null;
-
             //Separate parts
             String[] delim = { ",\"" };
             // For example {"error":"x","error_description":"9998. Server not found"} splits into
@@ -1495,8 +1493,6 @@ namespace TorviRa
 
         static private Boolean login(String sUser, String sPWD)
         {
-            Boolean b;
-
             try
             {
                 if (!checkInternetConnection()) return false;
@@ -1512,7 +1508,6 @@ namespace TorviRa
                 // Create uri
                 Uri uri = new Uri(ALTALIX_ADDRESS + "/api/account/login");
 
-                byte[] pResultBytes = null;
                 using (WebClient wc = new WebClient())
                 {
 
@@ -1520,7 +1515,7 @@ namespace TorviRa
                     wc.Headers[HttpRequestHeader.ContentType] = "application/xml; charset=utf-8";
 
                     // Load result
-                    pResultBytes = wc.UploadData(uri, "POST", Encoding.UTF8.GetBytes(sReq));
+                    byte[] pResultBytes = wc.UploadData(uri, "POST", Encoding.UTF8.GetBytes(sReq));
                     m_sResult = Encoding.Default.GetString(pResultBytes);
                     m_Error = ALTALIXError.ERROR_SUCCESS;
                 }
@@ -1543,14 +1538,7 @@ namespace TorviRa
                 parseResultMsg();
             }
 
-            b = false;
-            if (m_Error == ALTALIXError.ERROR_SUCCESS)
-                b = true;
-
-            if (m_Error == ALTALIXError.ERROR_MAX_LOGIN)
-                b = true;
-
-            return b;
+            return (m_Error == ALTALIXError.ERROR_SUCCESS) || (m_Error == ALTALIXError.ERROR_MAX_LOGIN);
         }
 
         /// <summary>

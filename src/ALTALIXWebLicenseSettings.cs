@@ -69,8 +69,7 @@ namespace TorviRa
                         MemoryStream ms = new MemoryStream();
                         stream.CopyTo(ms);
                         stream.Close();
-                        byte[] k3sAsBytes = ms.ToArray();
-                        File.WriteAllBytes(sPath, k3sAsBytes);
+                        File.WriteAllBytes(sPath, ms.ToArray());
                         // The copy takes the server's date, so the next load and store see it as
                         // in step and neither sends it again.
                         File.SetLastWriteTime(sPath, m_File.LastChanged);

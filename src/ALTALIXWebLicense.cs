@@ -1083,7 +1083,7 @@ namespace TorviRa
 
         /// <summary>
         /// Success is any readable response from the server root; any failure puts a canned 9998
-        /// JSON error into m_Sresult and parses it, so callers see ERROR_WEB_SERVER_NOT_FOUND.
+        /// JSON error into m_sResult and parses it, so callers see ERROR_WEB_SERVER_NOT_FOUND.
         /// </summary>
         private static Boolean checkInternetConnection()
         {

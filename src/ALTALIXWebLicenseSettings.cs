@@ -10,7 +10,7 @@ namespace TorviRa
 {
     public static partial class ALTALIXWebLicense
     {
-        #region Json class ALTALIXWebLicenseSettings
+        #region Class ALTALIXWebLicenseSettings
         /// <summary>
         /// One sync job for a single file and its position in m_FileList, started as a thread entry
         /// point; it reports through the shared static fields of the outer class.
